@@ -287,7 +287,7 @@ public sealed class MpvBridge : IDisposable
             var payload = new Dictionary<string, object?> { ["changes"] = new[] { new { id = $"watch-{_profileId}-{_contentId}-{_season}-{_episode}", type = "watch.upsert", payload = body } } };
             var json = JsonSerializer.Serialize(payload);
             // Direct POST; de server houdt watch.upsert voortgang-logica's bij.
-            var req = new HttpRequestMessage(HttpMethod.Post, CloudServer + "/api/account/sync/changes")
+            var req = new HttpRequestMessage(HttpMethod.Post, _apiBase + "/api/account/sync/changes")
             {
                 Content = new StringContent(json, Encoding.UTF8, "application/json"),
             };
