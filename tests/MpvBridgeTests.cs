@@ -36,7 +36,7 @@ public class MpvBridgeTests
             Assert.Equal(60, change.GetProperty("payload").GetProperty("durationSecs").GetInt64());
         }
         var first = playing!.Value.Body.GetProperty("changes")[0].GetProperty("payload");
-        Assert.InRange(first.GetProperty("positionSecs").GetInt64(), 56, 57);
+        Assert.InRange(first.GetProperty("positionSecs").GetInt64(), 52, 53);
         Assert.False(first.GetProperty("completed").GetBoolean());
         var last = ended!.Value.Body.GetProperty("changes")[0].GetProperty("payload");
         Assert.Equal(60, last.GetProperty("positionSecs").GetInt64());
@@ -66,7 +66,7 @@ public class MpvBridgeTests
     {
         var request = new Dictionary<string, object>
         {
-            ["url"] = url, ["startAt"] = 56, ["apiBase"] = apiBase, ["profileId"] = "p1", ["contentId"] = "c9",
+            ["url"] = url, ["startAt"] = 52, ["apiBase"] = apiBase, ["profileId"] = "p1", ["contentId"] = "c9",
             ["contentType"] = contentType, ["seasonNumber"] = 2, ["episodeNumber"] = 3,
         };
         if (cloudToken != null) request["cloudToken"] = cloudToken;
