@@ -75,6 +75,8 @@ public partial class MainWindow : Window
             {
                 try
                 {
+                    // Alleen berichten van de eigen webapp; een buitenpagina krijgt geen fetch of speler.
+                    if (!ev.Source.StartsWith($"http://{VirtualHost}/", StringComparison.OrdinalIgnoreCase)) return;
                     using var doc = JsonDocument.Parse(ev.WebMessageAsJson);
                     var root = doc.RootElement;
                     if (!root.TryGetProperty("type", out var t)) return;

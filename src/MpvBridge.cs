@@ -182,7 +182,7 @@ public sealed class MpvBridge : IDisposable
             // 20s timeout — mpv kan traag opstarten; geen oorzaak-fout als die wegvalt.
             pipe.Connect(20000);
             if (!IsMpvRunning()) return;
-            pipe.WriteByte(0); pipe.Flush();
+            pipe.WriteByte((byte)'\n'); pipe.Flush(); // lege regel: mpv slaat die over
             // Vraag time-pos + duration observe-en.
             Send(pipe, "observe_property", 1, "time-pos");
             Send(pipe, "observe_property", 2, "duration");
