@@ -227,7 +227,7 @@ public sealed class MpvBridge : IDisposable
             var root = doc.RootElement;
             if (!root.TryGetProperty("name", out var nameEl) || nameEl.ValueKind != JsonValueKind.String) return;
             var name = nameEl.GetString();
-            double? value = root.TryGetProperty("data", out var dEl) && dEl.ValueKind == JsonValueKind.Number ? dEl.GetDouble() : (double?)null;
+            double? value = root.TryGetProperty("data", out var dEl) && dEl.ValueKind == JsonValueKind.Number ? dEl.GetDouble() : null;
             if (name == "time-pos" && value.HasValue) { _pos = value.Value; Dbg($"IPC time-pos={_pos:0.#}"); }
             else if (name == "duration" && value.HasValue) { _dur = value.Value; Dbg($"IPC duration={_dur:0.#}"); }
         }
