@@ -256,9 +256,7 @@ public sealed class MpvBridge : IDisposable
 
     private void SaveProgress(bool force)
     {
-        var cid = _contentId;
-        var pid = _profileId;
-        if (string.IsNullOrEmpty(cid) || string.IsNullOrEmpty(pid)) return;
+        if (string.IsNullOrEmpty(_contentId) || string.IsNullOrEmpty(_profileId)) return;
         var pos = _pos;
         if (!force && Math.Abs(pos - _lastSaved) < 10) return;
         _lastSaved = (long)pos;
